@@ -1,0 +1,23 @@
+namespace Virtue.Launcher;
+
+/// <summary>Keeps the highest rate seen so far; safe to update from several threads.</summary>
+internal sealed class DownloadPace
+{
+    private double _best;
+
+    public double Best => Volatile.Read(ref _best);
+
+    public void Saw(double rate)
+    {
+        double seen, now, held;
+        // Retries while another thread changes the value first; stops once rate isn't higher, so
+        // lower rates and NaN never replace it.
+        do
+        {
+            now = rate;
+            held = Volatile.Read(ref _best);
+            seen = held;
+        }
+        while (now > held && Interlocked.CompareExchange(ref _best, rate, seen) != seen);
+    }
+}
