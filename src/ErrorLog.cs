@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Virtue.Launcher;
 
 /// <summary>
@@ -22,4 +24,29 @@ internal static partial class ErrorLog
 
     /// <summary>Append a plain line. Null when the log could not be written.</summary>
     internal static string? Note(string message) => Append(message);
+
+    /// <summary>
+    /// Appends one timestamped entry under the lock, starting the log afresh once it has grown past
+    /// <see cref="MaxBytes"/>. Null when the log could not be written.
+    /// </summary>
+    private static string? Append(string text)
+    {
+        lock (Gate)
+        {
+            try
+            {
+                string path = Path;
+                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
+                var file = new FileInfo(path);
+                string entry = $"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}] {text}{Environment.NewLine}";
+                if (file.Exists && file.Length > MaxBytes) File.WriteAllText(path, entry);
+                else File.AppendAllText(path, entry);
+                return path;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or NotSupportedException)
+            {
+                return null;
+            }
+        }
+    }
 }

@@ -114,6 +114,9 @@ public sealed record GameTitle
     public static bool IsValidId(string id) => id != null && IdPattern.IsMatch(id);
 }
 
+/// <summary>Whether playing a title needs a VIRTUE account.</summary>
+public enum AccountMode { Required, Optional }
+
 /// <summary>The games the launcher knows about.</summary>
 public static class GameTitles
 {

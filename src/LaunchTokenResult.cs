@@ -8,3 +8,6 @@ namespace Virtue.Launcher;
 /// thing: a user who is signed out needs different words from one running a pre-scoping build.
 /// </summary>
 public sealed record LaunchTokenResult(LaunchTokenStatus Status, string? Token = null);
+
+/// <summary>What became of a launch-token request.</summary>
+public enum LaunchTokenStatus { Issued, NotScoped, SignedOut }

@@ -28,6 +28,8 @@ public sealed record LauncherReleaseManifest
     public long SizeBytes { get; init; }
 }
 
+public enum LauncherUpdateStage { Checking, Current, Downloading, Verifying, Restarting }
+
 public sealed record LauncherUpdateProgress(
     LauncherUpdateStage Stage,
     string Message,

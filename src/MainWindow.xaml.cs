@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         {
             // The lambda reads the sign-in state each time it is called, so a title's need for
             // sign-in follows later sign-ins and sign-outs without rebuilding its controller.
-            c.NeedsSignIn = () => c.Title.Account == AccountRequirement.Required && !_account.IsSignedIn;
+            c.NeedsSignIn = () => c.Title.Account == AccountMode.Required && !_account.IsSignedIn;
         }
 
         Library.ItemsSource = _titles;
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
         string? launchToken = null;
         // An account-free game asks for a token only when someone is already signed in. Without a
         // session it launches with a null token.
-        if (controller.Title.Account == AccountRequirement.Required || _account.IsSignedIn)
+        if (controller.Title.Account == AccountMode.Required || _account.IsSignedIn)
         {
             // A fresh account session is optional for an account-free game:
             // the client runs without one rather than being turned away.
@@ -463,7 +463,7 @@ public partial class MainWindow : Window
                 RefreshAccount();
 
                 if (launchTokenResult.Status == LaunchTokenStatus.SignedOut
-                    && controller.Title.Account == AccountRequirement.Required)
+                    && controller.Title.Account == AccountMode.Required)
                 {
                     // The launch is kept so that a successful code entry resumes it straight away.
                     _pendingLaunch = controller;
@@ -479,7 +479,7 @@ public partial class MainWindow : Window
                 // A required-account game cannot be played without its
                 // account's entitlement, so it stops here with a useful
                 // message. An account-free game continues without a token.
-                if (controller.Title.Account == AccountRequirement.Required)
+                if (controller.Title.Account == AccountMode.Required)
                 {
                     controller.StatusText = error is AccountException
                         ? error.Message

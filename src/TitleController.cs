@@ -172,6 +172,47 @@ public sealed partial class TitleController : INotifyPropertyChanged
 
     // --- checking --------------------------------------------------------
 
+    /// <summary>Ask the host for the newest release and the world's status, and set the button from the answer.
+    /// A routine failure leaves no manifest, a status line and an enabled button, so a click checks again.</summary>
+    public async Task CheckAsync()
+    {
+        _lastCheck = Stopwatch.GetTimestamp();
+        Report(new UpdateProgress(UpdateStage.Checking, "Checking for updates", double.NaN));
+        SetPrimary("Checking…", false);
+        try
+        {
+            var manifest = await Updates.FetchManifestAsync();
+            WorldUpdating = await Updates.FetchWorldUpdatingAsync();
+            Manifest = manifest;
+            Released = manifest.Version.Length > 0;
+            if (!Released)
+            {
+                UpdateRequired = false;
+                Report(new UpdateProgress(UpdateStage.UpToDate, $"{Title.Name} is coming soon.", 0));
+                SetPrimary("Coming soon", false);
+                return;
+            }
+
+            UpdateRequired = Updates.UpdateIncomplete || Updates.InstalledVersion != manifest.Version;
+            Report(UpdateRequired
+                ? new UpdateProgress(UpdateStage.Ready, $"{Title.Name} {manifest.Version} is ready to {(Updates.HasInstall ? "update" : "install")}.", 0)
+                : new UpdateProgress(UpdateStage.UpToDate, $"{Title.Name} {manifest.Version} is up to date.", 1));
+            if (WorldUpdating) StatusText = "The world is being updated. Play opens again once it is done.";
+            SetPrimary(ClientUpdateActionLabel.For(UpdateRequired, Updates.HasInstall), enabled: UpdateRequired || !WorldUpdating);
+        }
+        catch (Exception e) when (IsExpectedUpdateError(e))
+        {
+            Manifest = null;
+            StatusText = $"Couldn't check for updates: {e.Message}";
+            Indeterminate = false;
+            SetPrimary("Check again", true);
+        }
+        finally
+        {
+            RefreshInstallFacts();
+        }
+    }
+
     /// <summary>Install or update. Returns <b>false</b> when there is nothing
     /// to install or the install failed.</summary>
     public async Task<bool> InstallAsync()
