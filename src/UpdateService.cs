@@ -54,7 +54,7 @@ public sealed class UpdateService(GameTitle title, string installRoot)
         {
             manifest = await ReadManifestAsync(Title.ManifestUrl, cancellation).ConfigureAwait(false);
         }
-        catch (Exception e) when (fallback is not null && TitleController.IsExpectedUpdateError(e))
+        catch (Exception e) when (fallback is not null && Unreadable(e))
         {
             manifest = await ReadManifestAsync(fallback, cancellation).ConfigureAwait(false);
         }
@@ -84,7 +84,7 @@ public sealed class UpdateService(GameTitle title, string installRoot)
             return status.RootElement.TryGetProperty("worldUpdating", out JsonElement updating)
                 && updating.ValueKind == JsonValueKind.True;
         }
-        catch (Exception e) when (TitleController.IsExpectedUpdateError(e) || e is UriFormatException)
+        catch (Exception e) when (Unreadable(e))
         {
             return false;
         }
@@ -389,6 +389,10 @@ public sealed class UpdateService(GameTitle title, string installRoot)
         if (directory && !value.EndsWith('/')) value += "/";
         return manifest.Source is { } source ? new Uri(source, value) : new Uri(value);
     }
+
+    /// <summary>A document that could not be fetched or read.</summary>
+    private static bool Unreadable(Exception error) =>
+        error is HttpRequestException or JsonException or TaskCanceledException or UriFormatException;
 
     private static bool SameHash(string a, string b) => string.Equals(a, b, StringComparison.OrdinalIgnoreCase);
 
