@@ -44,6 +44,7 @@ public sealed class UpdateServiceTests
         AssertInstalled(updates, Version1);
         Assert.Equal("1.0.0", updates.InstalledVersion);
         Assert.False(updates.UpdateIncomplete);
+        Assert.Equal(Environment.ProcessPath, GameHandoff.ReadLauncherPath(updates.InstallRoot));
         using JsonDocument record = JsonDocument.Parse(File.ReadAllText(Path.Combine(updates.InstallRoot, "client-manifest.json")));
         Assert.Equal(box.Host.Address + "titles/virtue-sekai/1.0.0/", record.RootElement.GetProperty("filesBaseUrl").GetString());
     }
