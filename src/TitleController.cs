@@ -178,7 +178,6 @@ public sealed partial class TitleController : INotifyPropertyChanged
     {
         _lastCheck = Stopwatch.GetTimestamp();
         Report(new UpdateProgress(UpdateStage.Checking, "Checking for updates", double.NaN));
-        SetPrimary("Checking…", false);
         try
         {
             var manifest = await Updates.FetchManifestAsync();
