@@ -167,7 +167,7 @@ public sealed class UpdateService(GameTitle title, string installRoot)
                 string path = entry.FullName.Replace('\\', '/');
                 held.Add(new FileEntry(path, await HashAsync(LocalPath(path), cancellation).ConfigureAwait(false), entry.Length));
             }
-            return new FileManifest(manifest.Version, held, files?.ArchiveSha256);
+            return new FileManifest(manifest.Version, held);
         }
         finally
         {
@@ -193,8 +193,9 @@ public sealed class UpdateService(GameTitle title, string installRoot)
         }
         if (plans.Count == 0) return;
 
-        DiskSpace.Ensure(InstallRoot, plans.Sum(plan => plan.Bytes));
-        var tracker = new DeltaProgress(plans.Sum(plan => plan.Bytes), plans.Count, progress);
+        long bytes = plans.Sum(plan => plan.Bytes);
+        DiskSpace.Ensure(InstallRoot, bytes);
+        var tracker = new DeltaProgress(bytes, plans.Count, progress);
         var pace = new DownloadPace();
         string staging = Directory.CreateDirectory(At(StagingName)).FullName;
         try
