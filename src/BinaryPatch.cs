@@ -146,12 +146,13 @@ public static class BinaryPatch
                 Directory.CreateDirectory(patchDirectory);
                 string storedPath = Path.Combine(patchDirectory, hash);
                 // Stored names are content hashes, so an existing file already has these exact
-                // bytes and is reused.
+                // bytes and is reused. Only chunks written here are undone; a reused one may
+                // belong to a patch already published.
                 if (!File.Exists(storedPath))
                 {
                     File.WriteAllBytes(storedPath, compressed);
+                    storedPaths.Add(storedPath);
                 }
-                storedPaths.Add(storedPath);
 
                 chunks.Add(new PatchChunk(compressed.LongLength, hash, next.LongLength));
                 // The total counts every chunk, including ones reused by hash, so the size cap

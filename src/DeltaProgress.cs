@@ -84,7 +84,7 @@ internal sealed class TransferRate
     internal static string FormatTimeLeft(double seconds)
     {
         if (seconds < 60) return "under a minute left";
-        if (seconds < 3600) return $"{Math.Ceiling(seconds / 60):F0} min left";
+        if (seconds <= 3540) return $"{Math.Ceiling(seconds / 60):F0} min left";
 
         var hours = Math.Floor(seconds / 3600);
         // e.g. 7170 s gives 1 h and ceil(3570/60) = 60 min, which carries to "2 h left".

@@ -493,8 +493,8 @@ internal static class Downloader
             await RandomAccess.WriteAsync(file, buffer.AsMemory(0, count), position, cancellation).ConfigureAwait(false);
             hash?.AppendData(buffer, 0, count);
             position += count;
-            written?.Invoke(position);
             events.Bytes(count);
+            written?.Invoke(position);
         }
     }
 

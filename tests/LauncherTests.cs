@@ -85,6 +85,11 @@ public sealed class BinaryPatchTests
             BinaryPatch.Apply(oldPath, patch, sha => Path.Combine(blobs, sha), rebuilt);
             Assert.Equal(next, File.ReadAllBytes(rebuilt));
 
+            // A patch abandoned for its size keeps the chunk that the earlier patch shares with it.
+            Assert.Null(BinaryPatch.Create(oldPath, newPath, blobs, maxRatio: 0));
+            BinaryPatch.Apply(oldPath, patch, sha => Path.Combine(blobs, sha), rebuilt);
+            Assert.Equal(next, File.ReadAllBytes(rebuilt));
+
             string chunk = Path.Combine(blobs, patch.Chunks[0].Sha256);
             byte[] tampered = File.ReadAllBytes(chunk);
             tampered[^1] ^= 1;
