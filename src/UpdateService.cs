@@ -263,7 +263,8 @@ public sealed class UpdateService(GameTitle title, string installRoot)
                     rebuilt = await BlobAsync(entry.Sha256, entry.Size).ConfigureAwait(false);
                     break;
             }
-            if (!SameHash(await HashAsync(rebuilt, cancellation).ConfigureAwait(false), entry.Sha256))
+            // A whole file was already checked against its hash as it downloaded.
+            if (plan.Form != FileForm.Whole && !SameHash(await HashAsync(rebuilt, cancellation).ConfigureAwait(false), entry.Sha256))
                 throw new InvalidOperationException($"{entry.Path} did not match its published hash once rebuilt.");
             Directory.CreateDirectory(Path.GetDirectoryName(plan.Target)!);
             File.Move(rebuilt, plan.Target, overwrite: true);
