@@ -364,7 +364,7 @@ public static class BinaryPatch
     {
         using var oldStream = new FileStream(oldPath, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024);
         using var deltaFile = new FileStream(deltaPath, FileMode.Open, FileAccess.Read, FileShare.Read, 256 * 1024);
-        // The final true lets the DecompressionStream dispose deltaFile as well.
+        // The final true leaves deltaFile open; its own using statement closes it.
         using var zstd = new ZstdSharp.DecompressionStream(deltaFile, 0, true, true);
         using var delta = new BufferedStream(zstd, 256 * 1024);
         using var output = new FileStream(outputPath, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024);
@@ -539,10 +539,7 @@ public static class BinaryPatch
     private static bool EncodeDeltaFile(string oldPath, string newPath, long oldSize, long newSize, string outputPath, long byteCap, out long deltaBytes)
     {
         var state = new EncoderState { oldSize = oldSize, newSize = newSize };
-        var p = CdcParameters(state.oldSize);
-        int minChunk = p.Min;
-        int maxChunk = p.Max;
-        ulong mask = p.Mask;
+        var (minChunk, maxChunk, mask) = CdcParameters(state.oldSize);
         var index = BuildCdcIndex(oldPath, state.oldSize, minChunk, maxChunk, mask);
 
         using (state.oldReader = new WindowReader(oldPath, state.oldSize, 4 << 20, 256 * 1024))
@@ -561,7 +558,7 @@ public static class BinaryPatch
                     BinaryPrimitives.WriteInt64LittleEndian(header[4..], state.newSize);
                     ws.writer.Write(header);
 
-                    MathCtx ctx;
+                    EmitContext ctx;
                     ctx.litBuf = new byte[256 * 1024];
                     ctx.lastEmittedOldEnd = 0;
                     ctx.literalStart = 0;
@@ -585,8 +582,8 @@ public static class BinaryPatch
                         long mOld = 0, mNew = 0, mLen = 0;
 
                         // 1) Continue the previous copy at the same distance past its end.
-                        if (TryFinalizeCandidateStatic(lastOldEnd + normX, newPos, out mOld, out mNew, out mLen, ref state, ref ctx)
-                            || (normX > 0 && TryFinalizeCandidateStatic(lastOldEnd, newPos, out mOld, out mNew, out mLen, ref state, ref ctx)))
+                        if (TryFinalizeCandidate(lastOldEnd + normX, newPos, out mOld, out mNew, out mLen, ref state, ref ctx)
+                            || (normX > 0 && TryFinalizeCandidate(lastOldEnd, newPos, out mOld, out mNew, out mLen, ref state, ref ctx)))
                         {
                             matched = true;
                         }
@@ -596,8 +593,8 @@ public static class BinaryPatch
                             int lookaheadMax = (int)Math.Min(64, state.newSize - newPos - 16);
                             for (int k = 1; k <= lookaheadMax; k++)
                             {
-                                if (TryFinalizeCandidateStatic(lastOldEnd + k, newPos + k, out mOld, out mNew, out mLen, ref state, ref ctx)
-                                    || TryFinalizeCandidateStatic(lastOldEnd, newPos + k, out mOld, out mNew, out mLen, ref state, ref ctx))
+                                if (TryFinalizeCandidate(lastOldEnd + k, newPos + k, out mOld, out mNew, out mLen, ref state, ref ctx)
+                                    || TryFinalizeCandidate(lastOldEnd, newPos + k, out mOld, out mNew, out mLen, ref state, ref ctx))
                                 {
                                     matched = true;
                                     break;
@@ -647,7 +644,7 @@ public static class BinaryPatch
                             for (int stride = 64; stride + 16 <= length; stride += 64)
                             {
                                 long candNew = newPos + stride;
-                                if (TryFinalizeCandidateStatic(lastOldEnd + (candNew - ctx.literalStart), candNew, out mOld, out mNew, out mLen, ref state, ref ctx))
+                                if (TryFinalizeCandidate(lastOldEnd + (candNew - ctx.literalStart), candNew, out mOld, out mNew, out mLen, ref state, ref ctx))
                                 {
                                     EmitLiteral(ctx.literalStart, mNew, ref state, ref ws, ref ctx);
                                     EmitCopyOp(mOld, mLen, ref ws, ref ctx);
@@ -775,7 +772,7 @@ public static class BinaryPatch
         public void Dispose() => _stream.Dispose();
     }
 
-    // --- Encapsulation register structs to eliminate capture overhead
+    // The encoder's state, passed by reference to the helpers that emit operations.
     [StructLayout(LayoutKind.Auto)]
     private struct EncoderState
     {
@@ -793,7 +790,7 @@ public static class BinaryPatch
     }
 
     [StructLayout(LayoutKind.Auto)]
-    private struct MathCtx
+    private struct EmitContext
     {
         public byte[] litBuf;
         /// <summary>
@@ -821,8 +818,7 @@ public static class BinaryPatch
     {
         // Zigzag maps small negatives to small codes: 0→0, -1→1, 1→2, -2→3. Backward jumps between
         // copies therefore stay short.
-        ulong v = (ulong)((value << 1) ^ (value >> 63));
-        WriteVarInt64Unsigned(stream, (long)v);
+        WriteVarInt64Unsigned(stream, (value << 1) ^ (value >> 63));
     }
 
     private static long ReadVarInt64Unsigned(Stream stream)
@@ -860,7 +856,7 @@ public static class BinaryPatch
         }
     }
 
-    private static void EmitLiteral(long from, long to, ref EncoderState state, ref WriterState ws, ref MathCtx ctx)
+    private static void EmitLiteral(long from, long to, ref EncoderState state, ref WriterState ws, ref EmitContext ctx)
     {
         long len = to - from;
         // A zero-length literal is never written, because ApplyDelta treats a zero length as
@@ -883,7 +879,7 @@ public static class BinaryPatch
         }
     }
 
-    private static void EmitCopyOp(long oldOff, long len, ref WriterState ws, ref MathCtx ctx)
+    private static void EmitCopyOp(long oldOff, long len, ref WriterState ws, ref EmitContext ctx)
     {
         ws.writer.WriteByte(OpCopy);
         WriteVarInt64(ws.writer, oldOff - ctx.lastEmittedOldEnd);
@@ -891,11 +887,11 @@ public static class BinaryPatch
         ctx.lastEmittedOldEnd = oldOff + len;
     }
 
-    private static bool TryFinalizeCandidateStatic(
+    private static bool TryFinalizeCandidate(
         long candOld, long candNew,
         out long mOld, out long mNew, out long mLen,
         ref EncoderState state,
-        ref MathCtx ctx)
+        ref EmitContext ctx)
     {
         mOld = mNew = mLen = 0;
         // A candidate needs a full 16-byte prefix inside both files before the costlier extension
