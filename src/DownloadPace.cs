@@ -9,15 +9,13 @@ internal sealed class DownloadPace
 
     public void Saw(double rate)
     {
-        double seen, now, held;
+        double held;
         // Retries while another thread changes the value first; stops once rate isn't higher, so
         // lower rates and NaN never replace it.
         do
         {
-            now = rate;
             held = Volatile.Read(ref _best);
-            seen = held;
         }
-        while (now > held && Interlocked.CompareExchange(ref _best, rate, seen) != seen);
+        while (rate > held && Interlocked.CompareExchange(ref _best, rate, held) != held);
     }
 }

@@ -400,16 +400,13 @@ internal static class Downloader
             }
         }
 
-        Task fetching;
-        Task hashing;
-
-        fetching = UpdateService.ForEachBoundedAsync(
+        Task fetching = UpdateService.ForEachBoundedAsync(
             Enumerable.Range(0, count).ToArray(),
             streams,
             FetchAsync,
             stop.Token);
 
-        hashing = VerifyAsync(stop.Token);
+        Task hashing = VerifyAsync(stop.Token);
 
         // Either side failing stops the other.
         _ = fetching.ContinueWith(_ => Abort(), CancellationToken.None, TaskContinuationOptions.NotOnRanToCompletion, TaskScheduler.Default);
@@ -419,7 +416,7 @@ internal static class Downloader
         {
             await Task.WhenAll(fetching, hashing).ConfigureAwait(false);
         }
-        catch (Exception exception)
+        catch (Exception)
         {
             // A caller that asked to cancel leaves with its cancellation; anything
             // else is the first real failure rather than the cancellation the abort
@@ -547,14 +544,14 @@ internal static class Downloader
 
     private sealed class SlowGuard
     {
-        private readonly DownloadPace _floor;
+        private readonly DownloadPace _pace;
         private readonly long _limit;
         private long _opened, _windowStart, _from, _windowFrom;
         private bool _measured;
 
-        public SlowGuard(DownloadPace floor, long limit)
+        public SlowGuard(DownloadPace pace, long limit)
         {
-            _floor = floor;
+            _pace = pace;
             _limit = limit;
         }
 
@@ -581,11 +578,11 @@ internal static class Downloader
             rate = (position - _windowFrom) * 1000.0 / Stopwatch.GetElapsedTime(_windowStart, now).TotalMilliseconds;
             _windowStart = now;
             _windowFrom = position;
-            _floor.Saw(rate);
+            _pace.Saw(rate);
 
             bool second = _measured;
             _measured = true;
-            return second && rate < SlowFloorBytesPerSecond && rate * SlowFactor < _floor.Best
+            return second && rate < SlowFloorBytesPerSecond && rate * SlowFactor < _pace.Best
                 && _limit - position > SlowMinRemainingBytes;
         }
 
@@ -595,7 +592,7 @@ internal static class Downloader
             double elapsed = Stopwatch.GetElapsedTime(_opened).TotalMilliseconds;
             if (elapsed > 0 && position - _from >= 64 * 1024)
             {
-                _floor.Saw((position - _from) * 1000.0 / elapsed);
+                _pace.Saw((position - _from) * 1000.0 / elapsed);
             }
         }
     }
