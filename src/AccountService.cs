@@ -183,7 +183,7 @@ public sealed class AccountService
         // Only "virtue-sekai" may take a token the service did not scope. Any other title with no
         // scope gets NotScoped and no token.
         if (scopedTo is null)
-            return title.Id == "virtue-sekai"
+            return title.Id == GameTitles.VirtueSekaiId
                 ? new LaunchTokenResult(LaunchTokenStatus.Issued, token)
                 : new LaunchTokenResult(LaunchTokenStatus.NotScoped);
         // The comparison is ordinal, so "Virtue-Sekai" against "virtue-sekai" is a mismatch and

@@ -197,7 +197,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void OnRecheckTick(object sender, EventArgs e)
+    private async void OnRecheckTick(object? sender, EventArgs e)
     {
         // Title checks wait while the launcher updates itself. A restart could still replace this
         // executable.
@@ -635,8 +635,7 @@ public partial class MainWindow : Window
                         }
 
                         _signInEmail = value;
-                        string challengeId = await _account.RequestCodeAsync(value);
-                        _signInChallenge = challengeId;
+                        _signInChallenge = await _account.RequestCodeAsync(value);
                         ShowCodeStep();
                         break;
                     }
@@ -648,8 +647,7 @@ public partial class MainWindow : Window
                             return;
                         }
 
-                        string challengeId = await _account.RequestSignUpCodeAsync(_signInEmail, value);
-                        _signInChallenge = challengeId;
+                        _signInChallenge = await _account.RequestSignUpCodeAsync(_signInEmail, value);
                         ShowCodeStep();
                         break;
                     }
@@ -684,7 +682,7 @@ public partial class MainWindow : Window
                     }
             }
         }
-        catch (AccountException error) when (error.Code == "account_not_found"
+        catch (AccountException error) when (error.Code == AccountService.AccountNotFoundCode
             && _signInStep == SignInStep.Email && !_creatingAccount)
         {
             // Logging in stays the clear default for an unknown email, but
